@@ -22,11 +22,11 @@ internal static class AppUpdateChecker
                 http.Timeout = TimeSpan.FromSeconds(12);
                 http.DefaultRequestHeaders.CacheControl = new System.Net.Http.Headers.CacheControlHeaderValue { NoCache = true, NoStore = true };
 
-                var json = await http.GetStringAsync("https://updates.example/site/downloads/version-windows.json")
+                var json = await http.GetStringAsync(AppSettings.VersionCheckUrl)
                     .ConfigureAwait(false);
 
                 var info = ParseVersion(json);
-                if (info is null || info.VersionCode <= 9)
+                if (info is null || info.VersionCode <= AppSettings.VersionCode)
                 {
                     return;
                 }
@@ -58,7 +58,7 @@ internal static class AppUpdateChecker
                 || !Uri.TryCreate(exe, UriKind.Absolute, out var exeUri)
                 || exeUri.Scheme != Uri.UriSchemeHttps)
             {
-                exe = "https://updates.example/site/downloads/TalveVan-Setup.exe";
+                exe = AppSettings.ExeDownloadUrl;
             }
 
             var notes = root.TryGetProperty("notes", out var n) ? n.GetString() ?? "" : "";
@@ -80,7 +80,7 @@ internal static class AppUpdateChecker
 
         _promptOpen = true;
         var msg = "Please update to the latest TalveVan app.\n\n" +
-                  "Installed:  v1.0.8\n" +
+                  "Installed:  v" + AppSettings.VersionName + "\n" +
                   "Latest:       v" + info.VersionName + "\n\n" +
                   (string.IsNullOrWhiteSpace(info.Notes) ? "This update includes fixes and improvements." : info.Notes) +
                   (info.Force ? "" : "\n\nUpdate now?");
@@ -149,8 +149,8 @@ internal static class AppUpdateChecker
                 response.EnsureSuccessStatusCode();
 
                 var total = response.Content.Headers.ContentLength ?? -1L;
-                await using var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
-                await using (var output = System.IO.File.Create(targetSetup))
+                using var input = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
+                using (var output = System.IO.File.Create(targetSetup))
                 {
                     var buffer = new byte[81920];
                     long copied = 0;

@@ -88,12 +88,12 @@ internal sealed class TitleChrome : Panel
         _btnMax.Click += (_, _) => ToggleMax();
         _btnClose.Click += (_, _) => _form.Close();
 
-        // The brand is added first and the buttons after it, which gives the buttons the higher
-        // z-order if they overlap.
-        Controls.Add(_brand);
+        // The buttons are added first and the brand after it; WinForms puts the control added
+        // first on top, which gives the buttons the higher z-order if they overlap.
         Controls.Add(_btnClose);
         Controls.Add(_btnMax);
         Controls.Add(_btnMin);
+        Controls.Add(_brand);
 
         // Layout is redone on every resize because the buttons sit at absolute positions that
         // depend on Width.

@@ -117,7 +117,18 @@ internal static class Program
 
             // Existing files are overwritten, but files left over from an earlier install that the
             // payload lacks stay in place.
-            ZipFile.ExtractToDirectory(tempZip, installDir, overwriteFiles: true);
+            using (var archive = ZipFile.OpenRead(tempZip))
+            {
+                foreach (var entry in archive.Entries)
+                {
+                    var target = Path.Combine(installDir, entry.FullName);
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    if (entry.Name.Length > 0)
+                    {
+                        entry.ExtractToFile(target, overwrite: true);
+                    }
+                }
+            }
 
             var expectedExe = Path.Combine(installDir, AppExeName);
 
