@@ -1,0 +1,78 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace ZalvoVio.Tests;
+
+/// <summary>TalveVan-Setup as built, run as a user runs it, with HOME at a new folder whose name holds a quote.</summary>
+public sealed class SetupTests : IDisposable
+{
+    private readonly string _home = Path.Combine(Path.GetTempPath(), "talvevan-" + Guid.NewGuid().ToString("N"), "O'Neil");
+    private readonly string _path = Environment.GetEnvironmentVariable("PATH")!;
+
+    public SetupTests() => Directory.CreateDirectory(_home);
+
+    /// <summary>Runs the setup from the home folder, presses Enter on its message and returns its exit code.</summary>
+    private int Setup(string path)
+    {
+        using var setup = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppContext.BaseDirectory, "TalveVan-Setup.exe") + "\"")
+        {
+            UseShellExecute = false,
+            WorkingDirectory = _home,
+            Environment = { ["HOME"] = _home, ["PATH"] = path },
+        })!;
+        using var enter = Process.Start("xdotool", "search --sync --name \"^TalveVan Setup$\" sleep 1 key --window %1 Return")!;
+        Assert.True(setup.WaitForExit(120000));
+        return setup.ExitCode;
+    }
+
+    /// <summary>The installed TalveVan's processes, found by their command line (Mono names them all mono-sgen).</summary>
+    private int[] RunningTalveVan() => Directory.GetDirectories("/proc")
+        .Where(d => int.TryParse(Path.GetFileName(d), out _))
+        .Where(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Path.Combine(_home, ".local", "share", "TalveVan", "TalveVan.exe")); } catch (IOException) { return false; } })
+        .Select(d => int.Parse(Path.GetFileName(d)))
+        .ToArray();
+
+    [Fact]
+    public void SetupInstallsMakesShortcutsAndStartsTalveVan()
+    {
+        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
+        Assert.Equal(0, Setup(stubs + ":" + _path));
+
+        var installed = Path.Combine(_home, ".local", "share", "TalveVan");
+        Assert.True(File.Exists(Path.Combine(installed, "libwinstub.so")));
+        // The desktop shortcut, and the start-menu one, which lands in the working folder here.
+        foreach (var link in new[] { Path.Combine(_home, "Desktop", "TalveVan.lnk"), Path.Combine(_home, "TalveVan.lnk") })
+        {
+            var shortcut = File.ReadAllLines(link);
+            Assert.Contains("TargetPath=" + Path.Combine(installed, "TalveVan.exe"), shortcut);
+            Assert.Contains("WorkingDirectory=" + installed, shortcut);
+        }
+
+        var first = RunningTalveVan();
+        Assert.Single(first);
+
+        // Run again while that TalveVan runs, it installs again and starts another.
+        Assert.Equal(0, Setup(stubs + ":" + _path));
+        Assert.NotEmpty(RunningTalveVan().Except(first));
+    }
+
+    [Fact]
+    public void SetupWithoutPowerShellFails()
+    {
+        Assert.Equal(1, Setup("/usr/bin:/bin"));
+        Assert.False(File.Exists(Path.Combine(_home, "Desktop", "TalveVan.lnk")));
+    }
+
+    public void Dispose()
+    {
+        foreach (var talveVan in RunningTalveVan())
+        {
+            Process.GetProcessById(talveVan).Kill();
+        }
+
+        Directory.Delete(Path.GetDirectoryName(_home)!, true);
+    }
+}
