@@ -79,6 +79,41 @@ internal static class Ui
         form.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
 }
 
+/// <summary>Processes that run an exe under Mono, found by their command line: Mono names them all mono-sgen.</summary>
+internal static class Running
+{
+    public static int[] Processes(string exe) => Directory.GetDirectories("/proc")
+        .Where(d => int.TryParse(Path.GetFileName(d), out _))
+        .Where(d =>
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(exe);
+            }
+            catch (IOException)
+            {
+                return false;
+            }
+        })
+        .Select(d => int.Parse(Path.GetFileName(d)))
+        .ToArray();
+
+    public static void Kill(string exe)
+    {
+        foreach (var id in Processes(exe))
+        {
+            try
+            {
+                Process.GetProcessById(id).Kill();
+            }
+            catch (Exception e) when (e is ArgumentException or InvalidOperationException)
+            {
+                // It ended meanwhile.
+            }
+        }
+    }
+}
+
 /// <summary>TalveVan.exe started under Mono as a user starts it; the page's messages go to its standard input.</summary>
 internal sealed class TalveVanProcess : IDisposable
 {

@@ -28,12 +28,7 @@ public sealed class SetupTests : IDisposable
         return setup.ExitCode;
     }
 
-    /// <summary>The installed TalveVan's processes, found by their command line (Mono names them all mono-sgen).</summary>
-    private int[] RunningTalveVan() => Directory.GetDirectories("/proc")
-        .Where(d => int.TryParse(Path.GetFileName(d), out _))
-        .Where(d => { try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(Path.Combine(_home, ".local", "share", "TalveVan", "TalveVan.exe")); } catch (IOException) { return false; } })
-        .Select(d => int.Parse(Path.GetFileName(d)))
-        .ToArray();
+    private int[] RunningTalveVan() => Running.Processes(Path.Combine(_home, ".local", "share", "TalveVan", "TalveVan.exe"));
 
     [Fact]
     public void SetupInstallsMakesShortcutsAndStartsTalveVan()
@@ -68,10 +63,7 @@ public sealed class SetupTests : IDisposable
 
     public void Dispose()
     {
-        foreach (var talveVan in RunningTalveVan())
-        {
-            Process.GetProcessById(talveVan).Kill();
-        }
+        Running.Kill(Path.Combine(_home, ".local", "share", "TalveVan", "TalveVan.exe"));
 
         Directory.Delete(Path.GetDirectoryName(_home)!, true);
     }

@@ -145,10 +145,7 @@ public sealed class UpdateTests : IDisposable
     public void Dispose()
     {
         _server.Kill();
-        foreach (var setup in Process.GetProcessesByName("TalveVan-Setup"))
-        {
-            setup.Kill();
-        }
+        Running.Kill(Downloaded);
 
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
         Directory.Delete(_site, true);
