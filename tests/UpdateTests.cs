@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -33,31 +32,19 @@ public sealed class UpdateTests : IDisposable
         })!;
         _server.ErrorDataReceived += (_, e) => { lock (_requests) _requests.Add(e.Data ?? ""); };
         _server.BeginErrorReadLine();
-        for (var i = 0; !Listening() && i < 100; i++) Thread.Sleep(100);
+        for (var i = 0; Requests("ready") == 0 && i < 100; i++) Thread.Sleep(100);
 
         // The download lands in LocalApplicationData, which Mono takes from XDG_DATA_HOME.
         _data = Path.Combine(_site, "data");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _data);
     }
 
-    private static bool Listening()
-    {
-        try
-        {
-            using var client = new TcpClient("127.0.0.1", 443);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
-    }
-
     private string Downloaded => Path.Combine(_data, "TalveVan", "update", "TalveVan-Setup.exe");
 
-    private int Requests(string path)
+    /// <summary>How many of the server's lines hold this request.</summary>
+    private int Requests(string request)
     {
-        lock (_requests) return _requests.Count(r => r.Contains("GET " + path + " "));
+        lock (_requests) return _requests.Count(r => r.Contains(request));
     }
 
     /// <summary>
@@ -69,7 +56,7 @@ public sealed class UpdateTests : IDisposable
         File.WriteAllText(Path.Combine(_site, "site", "downloads", "version-windows.json"), versionJson);
         var buttons = new string[0];
         DateTime? checkedAt = null;
-        var checks = Requests("/site/downloads/version-windows.json");
+        var checks = Requests("GET /site/downloads/version-windows.json ");
         var stayed = false;
         Ui.Run(() => new MainForm(), form =>
         {
@@ -80,7 +67,7 @@ public sealed class UpdateTests : IDisposable
                 Ui.Click(prompt, answer);
             }
 
-            if (checkedAt == null && Requests("/site/downloads/version-windows.json") > checks)
+            if (checkedAt == null && Requests("GET /site/downloads/version-windows.json ") > checks)
             {
                 checkedAt = DateTime.UtcNow;
             }
@@ -122,7 +109,7 @@ public sealed class UpdateTests : IDisposable
     {
         var (buttons, stayed) = Check("{\"versionCode\":10,\"exeUrl\":\"http://app.example/site/downloads/TalveVan-Setup.exe\"}", "Yes");
         Assert.False(stayed);
-        Assert.Equal(1, Requests("/site/downloads/OnCloud-Setup.exe"));
+        Assert.Equal(1, Requests("GET /site/downloads/OnCloud-Setup.exe "));
 
         // A setup that is not there: the failure is shown and TalveVan stays.
         var failure = false;
@@ -139,7 +126,7 @@ public sealed class UpdateTests : IDisposable
         (buttons, stayed) = Check("{\"versionCode\":10}", "No");
         Assert.Equal(new[] { "Yes", "No" }, buttons);
         Assert.True(stayed);
-        Assert.Equal(1, Requests("/site/downloads/OnCloud-Setup.exe"));
+        Assert.Equal(1, Requests("GET /site/downloads/OnCloud-Setup.exe "));
     }
 
     public void Dispose()
