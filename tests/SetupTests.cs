@@ -12,6 +12,8 @@ public sealed class SetupTests : IDisposable
     private readonly string _home = Path.Combine(Path.GetTempPath(), "talvevan-" + Guid.NewGuid().ToString("N"), "O'Neil");
     private readonly string _path = Environment.GetEnvironmentVariable("PATH")!;
 
+    private string Installed => Path.Combine(_home, ".local", "share", "TalveVan");
+
     public SetupTests() => Directory.CreateDirectory(_home);
 
     /// <summary>Runs the setup from the home folder, presses Enter on its message and returns its exit code.</summary>
@@ -28,7 +30,7 @@ public sealed class SetupTests : IDisposable
         return setup.ExitCode;
     }
 
-    private int[] RunningTalveVan() => Running.Processes(Path.Combine(_home, ".local", "share", "TalveVan", "TalveVan.exe"));
+    private int[] RunningTalveVan() => Running.Processes(Path.Combine(Installed, "TalveVan.exe"));
 
     [Fact]
     public void SetupInstallsMakesShortcutsAndStartsTalveVan()
@@ -36,14 +38,13 @@ public sealed class SetupTests : IDisposable
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
         Assert.Equal(0, Setup(stubs + ":" + _path));
 
-        var installed = Path.Combine(_home, ".local", "share", "TalveVan");
-        Assert.True(File.Exists(Path.Combine(installed, "libwinstub.so")));
+        Assert.True(File.Exists(Path.Combine(Installed, "libwinstub.so")));
         // The desktop shortcut, and the start-menu one, which lands in the working folder here.
         foreach (var link in new[] { Path.Combine(_home, "Desktop", "TalveVan.lnk"), Path.Combine(_home, "TalveVan.lnk") })
         {
             var shortcut = File.ReadAllLines(link);
-            Assert.Contains("TargetPath=" + Path.Combine(installed, "TalveVan.exe"), shortcut);
-            Assert.Contains("WorkingDirectory=" + installed, shortcut);
+            Assert.Contains("TargetPath=" + Path.Combine(Installed, "TalveVan.exe"), shortcut);
+            Assert.Contains("WorkingDirectory=" + Installed, shortcut);
         }
 
         var first = RunningTalveVan();
@@ -63,7 +64,7 @@ public sealed class SetupTests : IDisposable
 
     public void Dispose()
     {
-        Running.Kill(Path.Combine(_home, ".local", "share", "TalveVan", "TalveVan.exe"));
+        Running.Kill(Path.Combine(Installed, "TalveVan.exe"));
 
         Directory.Delete(Path.GetDirectoryName(_home)!, true);
     }

@@ -15,6 +15,8 @@ namespace ZalvoVio.Tests;
 /// </summary>
 public sealed class UpdateTests : IDisposable
 {
+    private static readonly string BuiltSetup = Path.Combine(AppContext.BaseDirectory, "TalveVan-Setup.exe");
+
     private readonly string _site = Path.Combine(Path.GetTempPath(), "talvevan-site-" + Guid.NewGuid().ToString("N"));
     private readonly string _data;
     private readonly List<string> _requests = new();
@@ -23,8 +25,8 @@ public sealed class UpdateTests : IDisposable
     public UpdateTests()
     {
         var downloads = Directory.CreateDirectory(Path.Combine(_site, "site", "downloads")).FullName;
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "TalveVan-Setup.exe"), Path.Combine(downloads, "TalveVan-Setup.exe"));
-        File.Copy(Path.Combine(AppContext.BaseDirectory, "TalveVan-Setup.exe"), Path.Combine(downloads, "OnCloud-Setup.exe"));
+        File.Copy(BuiltSetup, Path.Combine(downloads, "TalveVan-Setup.exe"));
+        File.Copy(BuiltSetup, Path.Combine(downloads, "OnCloud-Setup.exe"));
         _server = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(AppContext.BaseDirectory, "update-server.py")}\" \"{_site}\"")
         {
             UseShellExecute = false,
@@ -86,10 +88,11 @@ public sealed class UpdateTests : IDisposable
 
         Assert.Equal(new[] { "Yes", "No" }, buttons);
         Assert.False(stayed);
-        Assert.Equal(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "TalveVan-Setup.exe")), File.ReadAllBytes(Downloaded));
+        Assert.Equal(File.ReadAllBytes(BuiltSetup), File.ReadAllBytes(Downloaded));
         // The setup that was started unpacks TalveVan (its shortcuts then fail: no powershell.exe on PATH).
-        for (var i = 0; !File.Exists(Path.Combine(_data, "TalveVan", "TalveVan.exe")) && i < 300; i++) Thread.Sleep(100);
-        Assert.True(File.Exists(Path.Combine(_data, "TalveVan", "TalveVan.exe")));
+        var unpacked = Path.Combine(_data, "TalveVan", "TalveVan.exe");
+        for (var i = 0; !File.Exists(unpacked) && i < 300; i++) Thread.Sleep(100);
+        Assert.True(File.Exists(unpacked));
     }
 
     [Fact]
