@@ -1,6 +1,6 @@
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -12,16 +12,33 @@ public class WindowTests
     public void TitleBarDragsAndItsCloseButtonClosesTheWindow()
     {
         MainForm? window = null;
+        Process? pointer = null;
+        Point start = default;
+        var ticks = 0;
         var closed = Ui.Run(() => window = new MainForm(), form =>
         {
             var chrome = form.Controls.OfType<TitleChrome>().Single();
+            if (++ticks < 5)
+                return false;
+            if (pointer == null)
+            {
+                // The real pointer presses on the title text, moves by (200, 133) and lets go.
+                var title = chrome.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Label>().Single();
+                var press = title.PointToScreen(new Point(title.Width / 2, title.Height / 2));
+                start = form.Location;
+                pointer = Process.Start("xdotool", $"mousemove {press.X} {press.Y} sleep 0.3 mousedown 1 sleep 0.3 " +
+                    "mousemove_relative 100 60 sleep 0.2 mousemove_relative 100 73 sleep 0.3 mouseup 1")!;
+                return false;
+            }
+            if (!pointer.HasExited)
+                ticks = 5;
+            if (ticks < 8)
+                return false;
+            Assert.Equal(new Point(start.X + 200, start.Y + 133), form.Location);
             // On a narrow window the title lies under the buttons, which stay on top.
             form.Width = 220;
             var minimize = chrome.Controls.OfType<Button>().Single(b => b.Text == "─");
             Assert.Same(minimize, chrome.GetChildAtPoint(new Point(minimize.Left + 2, minimize.Top + 10)));
-            // Pressing on the title bar starts the caption drag through user32 (the stand-in here).
-            typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(chrome, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
             chrome.Controls.OfType<Button>().Single(b => b.Text == "✕").PerformClick();
             return false;
         });

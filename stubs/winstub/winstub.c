@@ -2,12 +2,15 @@
  * Stand-in for the Windows spooler (winspool.drv) and for the two user32.dll calls of the title
  * bar, so that TalveVan's DllImports run under Mono (TalveVan's App.config maps both names here).
  * The spooler hands each job to CUPS as one raw job. Mono passes the Unicode strings as UTF-16.
+ * SendMessage runs the caption drag loop through Xlib, as Windows does for WM_NCLBUTTONDOWN.
  */
+#include <X11/Xlib.h>
 #include <cups/cups.h>
 #include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef struct {
     char name[256];
@@ -99,8 +102,9 @@ int ClosePrinter(printer_t *p)
     return 1;
 }
 
-/* user32: nothing holds the capture and no window procedure runs here; moving the window is the
- * window manager's work. */
+/* user32: nothing holds the capture here. WM_NCLBUTTONDOWN on HTCAPTION moves the top-level
+ * window that Mono made around the form's client window with the pointer until the left button
+ * is released; any other message does nothing. */
 int ReleaseCapture(void)
 {
     return 1;
@@ -108,6 +112,26 @@ int ReleaseCapture(void)
 
 intptr_t SendMessage(void *hwnd, int msg, int wparam, int lparam)
 {
-    (void)hwnd; (void)msg; (void)wparam; (void)lparam;
+    Display *display;
+    Window window = (Window)hwnd, root, parent, *children, child;
+    unsigned int count, mask;
+    int start_x, start_y, press_x, press_y, x, y, unused;
+    (void)lparam;
+    if (msg != 0xA1 || wparam != 2 || !(display = XOpenDisplay(NULL)))
+        return 0;
+    if (XQueryTree(display, window, &root, &parent, &children, &count)) {
+        if (children)
+            XFree(children);
+        if (parent != root)
+            window = parent;
+    }
+    XTranslateCoordinates(display, window, root, 0, 0, &start_x, &start_y, &child);
+    XQueryPointer(display, root, &root, &child, &press_x, &press_y, &unused, &unused, &mask);
+    while (XQueryPointer(display, root, &root, &child, &x, &y, &unused, &unused, &mask) && (mask & Button1Mask)) {
+        XMoveWindow(display, window, start_x + x - press_x, start_y + y - press_y);
+        XFlush(display);
+        usleep(10000);
+    }
+    XCloseDisplay(display);
     return 0;
 }
