@@ -14,7 +14,7 @@ public class WindowTests
         MainForm? window = null;
         Process? pointer = null;
         Point start = default;
-        var ticks = 0;
+        int ticks = 0, ticksAfterRelease = 0;
         var closed = Ui.Run(() => window = new MainForm(), form =>
         {
             var chrome = form.Controls.OfType<TitleChrome>().Single();
@@ -30,9 +30,8 @@ public class WindowTests
                     "mousemove_relative 100 60 sleep 0.2 mousemove_relative 100 73 sleep 0.3 mouseup 1")!;
                 return false;
             }
-            if (!pointer.HasExited)
-                ticks = 5;
-            if (ticks < 8)
+            // Mono learns the new position from the X server's events a few ticks after the release.
+            if (!pointer.HasExited || ++ticksAfterRelease < 3)
                 return false;
             Assert.Equal(new Point(start.X + 200, start.Y + 133), form.Location);
             // On a narrow window the title lies under the buttons, which stay on top.
