@@ -30,13 +30,14 @@ public sealed class SetupTests : IDisposable
         return setup.ExitCode;
     }
 
+    private static string Stubs => Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
+
     private int[] RunningTalveVan() => Running.Processes(Path.Combine(Installed, "TalveVan.exe"));
 
     [Fact]
     public void SetupInstallsMakesShortcutsAndStartsTalveVan()
     {
-        var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "stubs"));
-        Assert.Equal(0, Setup(stubs + ":" + _path));
+        Assert.Equal(0, Setup(Stubs + ":" + _path));
 
         Assert.True(File.Exists(Path.Combine(Installed, "libwinstub.so")));
         // The desktop shortcut, and the start-menu one, which lands in the working folder here.
@@ -51,8 +52,20 @@ public sealed class SetupTests : IDisposable
         Assert.Single(first);
 
         // Run again while that TalveVan runs, it installs again and starts another.
-        Assert.Equal(0, Setup(stubs + ":" + _path));
+        Assert.Equal(0, Setup(Stubs + ":" + _path));
         Assert.NotEmpty(RunningTalveVan().Except(first));
+    }
+
+    [Fact]
+    public void SetupWaitsForAPowerShellSlowerThanFifteenSeconds()
+    {
+        var slow = Path.Combine(_home, "slow");
+        Directory.CreateDirectory(slow);
+        File.WriteAllText(Path.Combine(slow, "powershell.exe"), "#!/bin/sh\nsleep 16\nexec \"" + Path.Combine(Stubs, "powershell.exe") + "\" \"$@\"\n");
+        Process.Start("chmod", "+x \"" + Path.Combine(slow, "powershell.exe") + "\"")!.WaitForExit();
+
+        Assert.Equal(0, Setup(slow + ":" + _path));
+        Assert.True(File.Exists(Path.Combine(_home, "Desktop", "TalveVan.lnk")));
     }
 
     [Fact]

@@ -189,9 +189,9 @@ internal static class Program
         // more input.
         process.StandardInput.Close();
 
-        // The wait is bounded to fifteen seconds, but ExitCode on the next line throws if
-        // PowerShell is still running by then.
-        process.WaitForExit(15000);
+        // Waits until PowerShell has exited, however slowly it starts, since ExitCode on the next
+        // line throws while it is still running.
+        process.WaitForExit();
 
         if (process.ExitCode != 0)
         {
