@@ -60,9 +60,10 @@ public sealed class SetupTests : IDisposable
     public void SetupWaitsForAPowerShellSlowerThanFifteenSeconds()
     {
         var slow = Path.Combine(_home, "slow");
+        var powerShell = Path.Combine(slow, "powershell.exe");
         Directory.CreateDirectory(slow);
-        File.WriteAllText(Path.Combine(slow, "powershell.exe"), "#!/bin/sh\nsleep 16\nexec \"" + Path.Combine(Stubs, "powershell.exe") + "\" \"$@\"\n");
-        Process.Start("chmod", "+x \"" + Path.Combine(slow, "powershell.exe") + "\"")!.WaitForExit();
+        File.WriteAllText(powerShell, "#!/bin/sh\nsleep 16\nexec \"" + Path.Combine(Stubs, "powershell.exe") + "\" \"$@\"\n");
+        Process.Start("chmod", "+x \"" + powerShell + "\"")!.WaitForExit();
 
         Assert.Equal(0, Setup(slow + ":" + _path));
         Assert.True(File.Exists(Path.Combine(_home, "Desktop", "TalveVan.lnk")));
