@@ -1,5 +1,3 @@
-using ZalvoVio.Installer;
-
 internal static class ApplicationConfiguration
 {
     public static void Initialize()
