@@ -83,8 +83,7 @@ internal static class WindowsPdfPrinter
         ps.PrinterName = printer;
         ps.PrintToFile = false;
         ps.Copies = 1;
-        var paperSize = ResolvePrintPaperSize(ps, pageWidth, printHeight);
-        ps.DefaultPageSettings.PaperSize = paperSize;
+        ps.DefaultPageSettings.PaperSize = ResolvePrintPaperSize(ps, pageWidth, printHeight);
         ps.DefaultPageSettings.Landscape = false;
         ps.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
 

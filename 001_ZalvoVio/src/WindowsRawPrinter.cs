@@ -57,9 +57,7 @@ internal static class WindowsRawPrinter
 
     public static void SendRawText(string printerName, string rawText, string encodingName)
     {
-        Encoding encoding = ResolveEncoding(encodingName);
-        byte[] bytes = encoding.GetBytes(rawText);
-        SendRaw(printerName, bytes);
+        SendRaw(printerName, ResolveEncoding(encodingName).GetBytes(rawText));
     }
 
     public static void SendRaw(string printerName, byte[] bytes)
@@ -75,8 +73,7 @@ internal static class WindowsRawPrinter
 
         try
         {
-            var docInfo = new DocInfo();
-            if (!StartDocPrinter(handle, 1, docInfo))
+            if (!StartDocPrinter(handle, 1, new DocInfo()))
                 throw new InvalidOperationException("Unable to start label print job.");
 
             try
